@@ -55,11 +55,10 @@ namespace PkgWav
             {
                 if (File.Exists(mubfiles[i]))
                 {
-                    var length = GetChankSize(mubfiles[i]);
-                    // A file of 0x8000 bytes plus the 44-byte header, after 16-byte rounding, is
-                    // the most allowed. Anything at or below that is accepted and still packed
-                    // against the 0x8000 bank limit.
-                    if (AdjustAlignment(length,0x10) > 0x8000 + WAV_HEADER_LENGTH)
+                    var length = GetChankSize(mubfiles[i], out _);
+                    // Data of 0x8000 bytes, after 16-byte rounding, is the most allowed: it must
+                    // fit in one 0x8000 bank.
+                    if (AdjustAlignment(length,0x10) > 0x8000)
                     {
                         Console.WriteLine("{0}のサイズが0x8000を超えています。", mubfiles[i]);
                         Environment.Exit(0);
@@ -113,8 +112,7 @@ namespace PkgWav
                     // WavファイルからADPCMデータのみ抽出
                     string infilename = mubfiles[packs_id[i][j]];
                     FileStream fs = new FileStream(infilename, FileMode.Open, FileAccess.Read);
-                    // The whole file is loaded, but only bytes 44 up to size+44 are written, which
-                    // assumes the data begins right after a 44-byte header.
+                    // The whole file is loaded, but only the data chunk's bytes are written.
                     int length = (int)fs.Length;
                     byte[] byteValue = new byte[length];
 
@@ -129,11 +127,11 @@ namespace PkgWav
                     }
                     fs.Dispose();
 
-                    var size = GetChankSize(infilename);
+                    var size = GetChankSize(infilename, out int offset);
 
-                    // buflen is an end offset, not a length. The data chunk size plus 44 is where
-                    // the output stops.
-                    OutMubTo68kAsm(pcmDat, byteValue,size+ WAV_HEADER_LENGTH, infilename);
+                    // buflen is an end offset, not a length. The data chunk's offset plus its size
+                    // is where the output stops.
+                    OutMubTo68kAsm(pcmDat, byteValue, offset, size + offset, infilename);
                 }
                 pcmDat.Close();
             }
@@ -195,7 +193,7 @@ namespace PkgWav
             for (int i = 0; i < mubfiles.Count; i++)
             {
                 // put Mub File Name
-                int length = (int)GetChankSize(mubfiles[i]);
+                int length = (int)GetChankSize(mubfiles[i], out _);
                 string file = Path.GetFileName(mubfiles[i]);
                 var exti = file.IndexOf(".");
                 var basename = file.Substring(0, exti);
@@ -248,23 +246,23 @@ namespace PkgWav
         }
 
         /// <summary>
-        /// Emits bytes from offset 44 up to buflen as 16-byte dc.w lines. The last line is padded
+        /// Emits bytes from bufstart up to buflen as 16-byte dc.w lines. The last line is padded
         /// with 0x80 bytes, so each symbol's data size is a multiple of 16, in line with
         /// AdjustAlignment.
         /// </summary>
-        public static void OutMubTo68kAsm(StreamWriter fs, byte[] buf, int buflen, string filestr)
+        public static void OutMubTo68kAsm(StreamWriter fs, byte[] buf, int bufstart, int buflen, string filestr)
         {
             string file = Path.GetFileName(filestr);
             var basename = file.Substring(0, file.IndexOf("."));
             fs.Write("	.global Pcm_{0}\n", basename.ToString());
             fs.Write("Pcm_{0}:\n",basename.ToString());
 
-            int ptr = WAV_HEADER_LENGTH;
+            int ptr = bufstart;
             int unitbyte = 2;               // Data.wの場合は唯のWordデータにすればよい。
             string bytestr = (unitbyte == 1) ? "b" : ((unitbyte == 2) ? "w" : "l");
 
-            // ptr is checked only for equality with buflen. A buflen below 44 or past the end of
-            // buf makes this fail.
+            // ptr is checked only for equality with buflen. A buflen below bufstart or past the end
+            // of buf makes this fail.
             while (ptr != buflen)
             {
                 var cutlen = 16;        // もはやaddressを気にしない
@@ -313,10 +311,12 @@ namespace PkgWav
 
         /// <summary>
         /// Returns the data chunk size, or 0 if the header is not RIFF/WAVE/fmt, no "data" tag is
-        /// found, or any read throws; the catch swallows every exception.
+        /// found, or any read throws; the catch swallows every exception. dataOffset is where the
+        /// data chunk's bytes begin, or 44 if no tag is found.
         /// </summary>
-        private static Int32 GetChankSize(string sFilePath)
+        private static Int32 GetChankSize(string sFilePath, out Int32 dataOffset)
         {
+            dataOffset = WAV_HEADER_LENGTH;
             WaveHeaderObj wh = new WaveHeaderObj();                 // ヘッダ情報抽出用オブジェクト
             FileStream fs = new FileStream(
                 sFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -354,17 +354,17 @@ namespace PkgWav
                         {
                             case 1:
                                 if (tChr.ToLower() == "a") { iFFmove += 1; }
-                                else if (tChr.ToUpper() == "d") { iFFmove = 1; }
+                                else if (tChr.ToLower() == "d") { iFFmove = 1; }
                                 else { iFFmove = 0; }
                                 break;
                             case 2:
                                 if (tChr.ToLower() == "t") { iFFmove += 1; }
-                                else if (tChr.ToUpper() == "d") { iFFmove = 1; }
+                                else if (tChr.ToLower() == "d") { iFFmove = 1; }
                                 else { iFFmove = 0; }
                                 break;
                             case 3:
                                 if (tChr.ToLower() == "a") { bContinue = true; }
-                                else if (tChr.ToUpper() == "d") { iFFmove = 1; }
+                                else if (tChr.ToLower() == "d") { iFFmove = 1; }
                                 else { iFFmove = 0; }
                                 break;
                             default:
@@ -378,6 +378,7 @@ namespace PkgWav
                             // The four bytes right after the matched tag are read as the
                             // little-endian chunk size.
                             wh.dataChankSize = BitConverter.ToInt32(bs.ReadBytes(4), 0);
+                            dataOffset = (Int32)bs.BaseStream.Position;
                             // The product sampleRate*channel*blockSize is used only for
                             // PlayTimeMs, which this method does not return. If it is 0, the
                             // result is infinity cast to int.

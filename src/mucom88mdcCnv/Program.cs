@@ -14,8 +14,8 @@ namespace mucom88mdcCnv
             // runs.
             if (args.Count() == 0) Usage();
 
-            // Options are matched one by one; "-m" or "-w" as the last argument reads past the end
-            // and throws, and a repeated option keeps the last value.
+            // Options are matched one by one; "-m" or "-w" as the last argument has no value, and a
+            // repeated option keeps the last value.
             for (int i = 0; i < args.Count(); i++)
             {
                 switch (args[i])
@@ -24,10 +24,10 @@ namespace mucom88mdcCnv
                         Usage();      // usage
                         break;
                     case "-m":
-                        Mubfilelist = args[i + 1];     // mubfiles_list.txt
+                        Mubfilelist = args.ElementAtOrDefault(i + 1);     // mubfiles_list.txt
                         break;
                     case "-w":
-                        Wavfilelist = args[i + 1];     // wavfiles_list.txt
+                        Wavfilelist = args.ElementAtOrDefault(i + 1);     // wavfiles_list.txt
                         break;
                 }
             }

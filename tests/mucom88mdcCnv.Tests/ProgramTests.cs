@@ -59,15 +59,16 @@ namespace mucom88mdcCnv.Tests
             File.WriteAllBytes(Path.Combine(dir, name), mub);
         }
 
-        // 44-byte RIFF/WAVE header, then size bytes of value.
-        void WriteWav(string name, int size, byte value)
+        // RIFF/WAVE header with chunk before the data chunk (44 bytes when chunk is empty), then
+        // size bytes of value.
+        void WriteWav(string name, int size, byte value, string chunk = "")
         {
             var wav = new MemoryStream();
             var w = new BinaryWriter(wav);
-            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + size);
+            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + chunk.Length + size);
             w.Write(Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16);
             w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
-            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(size);
+            w.Write(Encoding.ASCII.GetBytes(chunk + "data")); w.Write(size);
             w.Write(Enumerable.Repeat(value, size).ToArray());
             File.WriteAllBytes(Path.Combine(dir, name), wav.ToArray());
         }
@@ -147,6 +148,19 @@ namespace mucom88mdcCnv.Tests
             Assert.Contains("extern const u8 Pcm_kick[0x5010];\nextern const u8 Pcm_snare[0x3010];\n", c);
             Assert.Contains("Mucom88md_pcm_size_tbl[PCM_ID_NUM] = {\n\t0x5010,\n\t0x3010,\n};", c);
             Assert.Contains("enum{\n\tPCM_ID_KICK,\n\tPCM_ID_SNARE,\n\tPCM_ID_NUM\n};", Read("_mu88md_pcm.h"));
+        }
+
+        [Fact]
+        public void SampleAfterAnotherChunkIsTakenFromItsDataChunk()
+        {
+            Write("m.txt", "a.mub\n");
+            WriteMub("a.mub", new byte[] { 1 }, 0);
+            Write("w.txt", "k.wav\n");
+            WriteWav("k.wav", 16, 0x11, "LIST\x04\0\0\0INFO");
+
+            Run("-m", "m.txt", "-w", "w.txt");
+
+            Assert.EndsWith("Pcm_k:\n\tdc.w\t0x1111,0x1111,0x1111,0x1111,0x1111,0x1111,0x1111,0x1111\n\n", Read("_mu88md_pcm00.s"));
         }
 
         // The music files are written before the .wav list is read, so a .wav refusal leaves them.
