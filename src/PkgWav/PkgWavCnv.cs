@@ -27,8 +27,8 @@ namespace PkgWav
             public Int32 PlayTimeMs;
         }
 
-        public static List<string> mubfiles = new List<string>();
-        public static List<long> mubfile_size = new List<long>();
+        public static List<string> wavfiles = new List<string>();
+        public static List<long> wavfile_size = new List<long>();
         public static List<long> packs_size = new List<long>();
         public static List<System.Collections.Generic.List<int>> packs_id = new List<System.Collections.Generic.List<int>>();
         
@@ -51,25 +51,25 @@ namespace PkgWav
              *  一時ファイルよりリストを作る
              * 
              */
-            for (int i = 0; i < mubfiles.Count; i++)
+            for (int i = 0; i < wavfiles.Count; i++)
             {
-                if (File.Exists(mubfiles[i]))
+                if (File.Exists(wavfiles[i]))
                 {
-                    var length = GetChankSize(mubfiles[i], out _);
+                    var length = GetChankSize(wavfiles[i], out _);
                     // Data of 0x8000 bytes, after 16-byte rounding, is the most allowed: it must
                     // fit in one 0x8000 bank.
                     if (AdjustAlignment(length,0x10) > 0x8000)
                     {
-                        Console.WriteLine("{0}のサイズが0x8000を超えています。", mubfiles[i]);
+                        Console.WriteLine("{0}のサイズが0x8000を超えています。", wavfiles[i]);
                         Environment.Exit(0);
                     }
                     // The stored size is the data chunk size rounded up to 16. For example, 0x1234
                     // becomes 0x1240.
-                    mubfile_size.Add(AdjustAlignment(length, 0x10));
+                    wavfile_size.Add(AdjustAlignment(length, 0x10));
                 }
                 else
                 {
-                    Console.WriteLine("{0}が存在しません", mubfiles[i]);
+                    Console.WriteLine("{0}が存在しません", wavfiles[i]);
                     Environment.Exit(0);
                 }
             }
@@ -77,18 +77,18 @@ namespace PkgWav
             pack_count = 0;
             remain_length = 0;
             packs_id.Add(new List<int>());
-            for (int i = 0; i < mubfiles.Count; i++)
+            for (int i = 0; i < wavfiles.Count; i++)
             {
                 // PCM banks hold 0x8000 bytes to match the ".align 0x8000" written into each bank
                 // file.
-                if ((remain_length + mubfile_size[i]) > 0x8000)
+                if ((remain_length + wavfile_size[i]) > 0x8000)
                 {
                     packs_id.Add(new List<int>());
                     pack_count++;
                     remain_length = 0;
                 }
                 packs_id[pack_count].Add(i);
-                remain_length += mubfile_size[i];
+                remain_length += wavfile_size[i];
             }
 
             // ファイルを開く
@@ -110,7 +110,7 @@ namespace PkgWav
                 for (int j = 0; j < packs_id[i].Count; j++)
                 {
                     // WavファイルからADPCMデータのみ抽出
-                    string infilename = mubfiles[packs_id[i][j]];
+                    string infilename = wavfiles[packs_id[i][j]];
                     FileStream fs = new FileStream(infilename, FileMode.Open, FileAccess.Read);
                     // The whole file is loaded, but only the data chunk's bytes are written.
                     int length = (int)fs.Length;
@@ -131,20 +131,20 @@ namespace PkgWav
 
                     // buflen is an end offset, not a length. The data chunk's offset plus its size
                     // is where the output stops.
-                    OutMubTo68kAsm(pcmDat, byteValue, offset, size + offset, infilename);
+                    OutPcmTo68kAsm(pcmDat, byteValue, offset, size + offset, infilename);
                 }
                 pcmDat.Close();
             }
 
-            OutMubHeader(wr2);
-            OutMubTable(wr1);
+            OutPcmHeader(wr2);
+            OutPcmTable(wr1);
 
             wr1.Dispose();
             wr2.Dispose();
         }
 
 
-        public static void OutMubHeader(StreamWriter fh)
+        public static void OutPcmHeader(StreamWriter fh)
         {
             fh.Write("//------------------------------------------------\n");
             fh.Write("// このファイルはbintosWavで自動生成しています\n");
@@ -155,10 +155,10 @@ namespace PkgWav
             fh.Write("#include <genesis.h>\n\n");
             fh.Write("enum{\n");
 
-            for (int i = 0; i < mubfiles.Count; i++)
+            for (int i = 0; i < wavfiles.Count; i++)
             {
                 // put Mub File Name
-                string file = Path.GetFileName(mubfiles[i]);
+                string file = Path.GetFileName(wavfiles[i]);
                 var exti = file.IndexOf(".");
                 var basename = file.Substring(0, exti);
                 basename = basename.ToUpper();
@@ -182,7 +182,7 @@ namespace PkgWav
         {
         }
 
-        public static void OutMubTable(StreamWriter fc)
+        public static void OutPcmTable(StreamWriter fc)
         {
             fc.Write("//------------------------------------------------\n");
             fc.Write("// このファイルはbintosWavで自動生成しています\n");
@@ -190,11 +190,11 @@ namespace PkgWav
             fc.Write("#include <genesis.h>\n");
             fc.Write("#include \"_mu88md_pcm.h\"\n\n");
 
-            for (int i = 0; i < mubfiles.Count; i++)
+            for (int i = 0; i < wavfiles.Count; i++)
             {
                 // put Mub File Name
-                int length = (int)GetChankSize(mubfiles[i], out _);
-                string file = Path.GetFileName(mubfiles[i]);
+                int length = (int)GetChankSize(wavfiles[i], out _);
+                string file = Path.GetFileName(wavfiles[i]);
                 var exti = file.IndexOf(".");
                 var basename = file.Substring(0, exti);
 
@@ -208,7 +208,7 @@ namespace PkgWav
             {
                 for (int j = 0; j < packs_id[i].Count; j++)
                 {
-                    string file = Path.GetFileName(mubfiles[packs_id[i][j]]);
+                    string file = Path.GetFileName(wavfiles[packs_id[i][j]]);
                     var exti = file.IndexOf(".");
                     var basename = file.Substring(0, exti);
                     fc.Write("	Pcm_{0},\n", basename);
@@ -222,7 +222,7 @@ namespace PkgWav
                 for (int j = 0; j < packs_id[i].Count; j++)
                 {
                     // The size table holds the 16-byte rounded size, not the raw data chunk size.
-                    fc.Write("	0x{0:x2},\n", mubfile_size[packs_id[i][j]]);
+                    fc.Write("	0x{0:x2},\n", wavfile_size[packs_id[i][j]]);
                 }
             }
             fc.Write("};\n\n");
@@ -232,7 +232,7 @@ namespace PkgWav
             {
                 for (int j = 0; j < packs_id[i].Count; j++)
                 {
-                    string file = Path.GetFileName(mubfiles[packs_id[i][j]]);
+                    string file = Path.GetFileName(wavfiles[packs_id[i][j]]);
                     var exti = file.IndexOf(".");
                     var basename = file.Substring(0, exti);
                     fc.Write("\t\"{0}\",\n", basename); 
@@ -250,7 +250,7 @@ namespace PkgWav
         /// with 0x80 bytes, so each symbol's data size is a multiple of 16, in line with
         /// AdjustAlignment.
         /// </summary>
-        public static void OutMubTo68kAsm(StreamWriter fs, byte[] buf, int bufstart, int buflen, string filestr)
+        public static void OutPcmTo68kAsm(StreamWriter fs, byte[] buf, int bufstart, int buflen, string filestr)
         {
             string file = Path.GetFileName(filestr);
             var basename = file.Substring(0, file.IndexOf("."));
@@ -298,7 +298,7 @@ namespace PkgWav
                 StreamReader fh = new StreamReader(file, Encoding.GetEncoding("utf-8"));
                 while (fh.Peek() != -1)
                 {
-                    mubfiles.Add(fh.ReadLine());
+                    wavfiles.Add(fh.ReadLine());
                 }
                 fh.Close();
             }
