@@ -180,18 +180,18 @@ namespace PkgMub
             {
                 // Bank files are numbered with two digits, _mu88md_mub00.s, _mu88md_mub01.s and so
                 // on.
-                StreamWriter pcmDat = new StreamWriter((OutFileBase + "_mub" + string.Format("{0:00}", i) + ".s"), false, utf8);
+                StreamWriter mubDat = new StreamWriter((OutFileBase + "_mub" + string.Format("{0:00}", i) + ".s"), false, utf8);
 
-                pcmDat.Write("* このファイルはbintosMubで自動生成しています\n");
-                pcmDat.Write("	.text\n\n");
+                mubDat.Write("* このファイルはbintosMubで自動生成しています\n");
+                mubDat.Write("	.text\n\n");
 
                 if (BankLength == 0x8000)
                 {
-                    pcmDat.Write("	.align  32768\n\n");
+                    mubDat.Write("	.align  32768\n\n");
                 }
                 else
                 {
-                    pcmDat.Write("	.align  2\n\n");
+                    mubDat.Write("	.align  2\n\n");
                 }
 
                 for (int j = 0; j < packs_id[i].Count; j++)
@@ -215,10 +215,10 @@ namespace PkgMub
                         resLen -= readLen;
                     }
 
-                    OutMubTo68kAsm(pcmDat, byteValue, length, infilename);
+                    OutMubTo68kAsm(mubDat, byteValue, length, infilename);
                     fs.Dispose();
                 }
-                pcmDat.Close();
+                mubDat.Close();
             }
 
             // The header enum order follows the list file order, while the tables follow bank
