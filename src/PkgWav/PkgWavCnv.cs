@@ -129,8 +129,7 @@ namespace PkgWav
 
                     var size = GetChankSize(infilename, out int offset);
 
-                    // buflen is an end offset, not a length. The data chunk's offset plus its size
-                    // is where the output stops.
+                    // The data chunk's offset plus its size is where the output stops.
                     OutPcmTo68kAsm(pcmDat, byteValue, offset, size + offset, infilename);
                 }
                 pcmDat.Close();
@@ -246,11 +245,11 @@ namespace PkgWav
         }
 
         /// <summary>
-        /// Emits bytes from bufstart up to buflen as 16-byte dc.w lines. The last line is padded
+        /// Emits bytes from bufstart up to bufend as 16-byte dc.w lines. The last line is padded
         /// with 0x80 bytes, so each symbol's data size is a multiple of 16, in line with
         /// AdjustAlignment.
         /// </summary>
-        public static void OutPcmTo68kAsm(StreamWriter fs, byte[] buf, int bufstart, int buflen, string filestr)
+        public static void OutPcmTo68kAsm(StreamWriter fs, byte[] buf, int bufstart, int bufend, string filestr)
         {
             string file = Path.GetFileName(filestr);
             var basename = file.Substring(0, file.IndexOf("."));
@@ -261,9 +260,9 @@ namespace PkgWav
             int unitbyte = 2;               // Data.wの場合は唯のWordデータにすればよい。
             string bytestr = (unitbyte == 1) ? "b" : ((unitbyte == 2) ? "w" : "l");
 
-            // ptr is checked only for equality with buflen. A buflen below bufstart or past the end
+            // ptr is checked only for equality with bufend. A bufend below bufstart or past the end
             // of buf makes this fail.
-            while (ptr != buflen)
+            while (ptr != bufend)
             {
                 var cutlen = 16;        // もはやaddressを気にしない
 
@@ -274,7 +273,7 @@ namespace PkgWav
                     fs.Write("0x");
                     for (int z = 0; z < unitbyte; z++)
                     {
-                        if (ptr != buflen)
+                        if (ptr != bufend)
                         {
                             fs.Write("{0:x2}", buf[ptr++]);
                         } 
