@@ -83,7 +83,7 @@ namespace PkgMub
         public static List<string> mubfiles = new List<string>();
         public static List<long> mubfile_size = new List<long>();
         public static List<long> packs_size = new List<long>();
-        public static List<System.Collections.Generic.List<int>> packs_id = new List<System.Collections.Generic.List<int>>();
+        public static List<List<int>> packs_id = new List<List<int>>();
 
         /// <summary>
         /// A bank may hold up to 0x1000000 bytes, so at this value almost every list fits one pack;
@@ -252,7 +252,7 @@ namespace PkgMub
                 basename = basename.ToUpper();
                 // The enum names are upper-cased, but the table symbols below keep the original
                 // case.
-                fh.Write("\tMUB_ID_{0},\n", basename.ToString());
+                fh.Write("\tMUB_ID_{0},\n", basename);
             }
             fh.Write("\tMUB_NUM\n");
             fh.Write("};\n");
@@ -286,7 +286,7 @@ namespace PkgMub
                 var basename = file.Substring(0, exti);
 
                 // Length is printed with at least four hex digits; larger sizes grow wider.
-                fc.Write("extern const u8 MUB_{0}[0x{1:x4}];\n", basename.ToString(), length);
+                fc.Write("extern const u8 MUB_{0}[0x{1:x4}];\n", basename, length);
             }
             fc.Write("\n");
 
@@ -333,8 +333,8 @@ namespace PkgMub
             string bytestr = (unitbyte == 1) ? "b" : ((unitbyte == 2) ? "w" : "l");
 
             var basename = filestr.Substring(0, filestr.IndexOf("."));
-            fs.Write("	.global MUB_{0}\n", basename.ToString());
-            fs.Write("MUB_{0}:\n", basename.ToString());
+            fs.Write("	.global MUB_{0}\n", basename);
+            fs.Write("MUB_{0}:\n", basename);
 
             int remain = buflen;
             while (ptr != buflen)
@@ -376,9 +376,8 @@ namespace PkgMub
             fs.Write("\n");
         }
 
-        private static void ParseListFile(string args)
+        private static void ParseListFile(string file)
         {
-            string file = args.ToString();
             if (File.Exists(file))
             {
                 // Each line becomes one entry, blank lines included, so a blank line later fails

@@ -30,7 +30,7 @@ namespace PkgWav
         public static List<string> wavfiles = new List<string>();
         public static List<long> wavfile_size = new List<long>();
         public static List<long> packs_size = new List<long>();
-        public static List<System.Collections.Generic.List<int>> packs_id = new List<System.Collections.Generic.List<int>>();
+        public static List<List<int>> packs_id = new List<List<int>>();
         
         public const int WAV_HEADER_LENGTH = 44;
 
@@ -161,7 +161,7 @@ namespace PkgWav
                 var exti = file.IndexOf(".");
                 var basename = file.Substring(0, exti);
                 basename = basename.ToUpper();
-                fh.Write("\tPCM_ID_{0},\n", basename.ToString());
+                fh.Write("\tPCM_ID_{0},\n", basename);
             }
             fh.Write("\tPCM_ID_NUM\n");
             fh.Write("};\n");
@@ -192,14 +192,14 @@ namespace PkgWav
             for (int i = 0; i < wavfiles.Count; i++)
             {
                 // put Mub File Name
-                int length = (int)GetChankSize(wavfiles[i], out _);
+                int length = GetChankSize(wavfiles[i], out _);
                 string file = Path.GetFileName(wavfiles[i]);
                 var exti = file.IndexOf(".");
                 var basename = file.Substring(0, exti);
 
                 // The declared array length is the rounded size, the same value the size table
                 // below holds.
-                fc.Write("extern const u8 Pcm_{0}[0x{1:x4}];\n", basename.ToString(),AdjustAlignment(length,0x10));
+                fc.Write("extern const u8 Pcm_{0}[0x{1:x4}];\n", basename,AdjustAlignment(length,0x10));
             }
             fc.Write("\n");
             fc.Write("const u8* Mucom88md_pcm_tbl[PCM_ID_NUM] = {\n");
@@ -253,8 +253,8 @@ namespace PkgWav
         {
             string file = Path.GetFileName(filestr);
             var basename = file.Substring(0, file.IndexOf("."));
-            fs.Write("	.global Pcm_{0}\n", basename.ToString());
-            fs.Write("Pcm_{0}:\n",basename.ToString());
+            fs.Write("	.global Pcm_{0}\n", basename);
+            fs.Write("Pcm_{0}:\n",basename);
 
             int ptr = bufstart;
             int unitbyte = 2;               // Data.wの場合は唯のWordデータにすればよい。
@@ -289,9 +289,8 @@ namespace PkgWav
             fs.Write("\n");
         }
 
-        private static void ParseListFile(string args)
+        private static void ParseListFile(string file)
         {
-            string file = args.ToString();
             if (File.Exists(file))
             {
                 StreamReader fh = new StreamReader(file, Encoding.GetEncoding("utf-8"));
